@@ -50,7 +50,7 @@ namespace Alnelio.Discovery
             // Start Watcher
             ConfigurationFactory.StartConfigWatcher();
 
-            _discoveryUpdatePath = Path.Combine(Directory.GetParent(Assembly.GetCallingAssembly().Location).FullName, "Alnelio.Discovery.dll");
+            _discoveryUpdatePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Alnelio.Discovery.dll");
 
             _cancelTokenSource = new CancellationTokenSource();
 
