@@ -73,6 +73,11 @@ namespace Alnelio.Discovery
         {
             try
             {
+                _cancelTokenSource.Cancel();
+            }
+            catch { }
+            try
+            {
                 _jobQueueEvent.Set();
             }
             catch { }
@@ -232,7 +237,8 @@ namespace Alnelio.Discovery
         private void Disconnect(object sender, CloseEventArgs e)
         {
             WriteEvent(EventLogEntryType.Information, "Disconnected {0} {1} {2}", e.Code, e.Reason, e.WasClean);
-            InitializeWebSocket();
+            if (!_cancelTokenSource.IsCancellationRequested)
+                InitializeWebSocket();
         }
 
         private void Loggie(LogData data, string message)
