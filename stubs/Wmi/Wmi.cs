@@ -88,16 +88,12 @@ namespace System.Management
     {
         public ManagementPath(string path)
         {
-            Path = path;
         }
-
-        public string Path { get; }
     }
 
     public class PropertyData
     {
         public string Name { get; internal set; }
-        public object Value { get; internal set; }
     }
 
     public class ManagementBaseObject
@@ -124,7 +120,7 @@ namespace System.Management
 
         public ICollection Properties
         {
-            get { return _properties.Select(p => new PropertyData { Name = p.Key, Value = p.Value }).ToList(); }
+            get { return _properties.Keys.Select(name => new PropertyData { Name = name }).ToList(); }
         }
     }
 
