@@ -70,16 +70,9 @@ namespace Alnelio.Discovery
 
         public void Serialize(JavaScriptSerializer ser, StreamWriter output)
         {
-            output.Write("{{\"Name\":{0},\"Values\":{1},\"Keys\":[", ser.Serialize(Name), ser.Serialize(Values));
-            for (int i = 0; i < Keys.Count; i++)
-            {
-                if (i > 0)
-                {
-                    output.Write(",");
-                }
-                Keys[i].Serialize(ser, output);
-            }
-            output.Write("]}");
+            output.Write("{{\"Name\":{0},\"Values\":{1},\"Keys\":", ser.Serialize(Name), ser.Serialize(Values));
+            Utility.SerializeObject(ser, output, Keys);
+            output.Write("}");
         }
     }
 }

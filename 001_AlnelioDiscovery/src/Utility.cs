@@ -162,7 +162,7 @@ namespace Alnelio.Discovery
         /// result is never built as one string. Scalars and unknown objects fall back to the
         /// serializer.
         /// </summary>
-        static void SerializeObject(JavaScriptSerializer ser, System.IO.StreamWriter output, object obj)
+        internal static void SerializeObject(JavaScriptSerializer ser, System.IO.StreamWriter output, object obj)
         {
             if (obj is Dictionary<string, object>)
             {

@@ -95,7 +95,7 @@ public class ServiceTests : IDisposable
     [Fact]
     public void ServiceRunsAJobForTheRcAndStopsOnTerm()
     {
-        StartRc("job.json".Insert(0, _folder + "/"));
+        StartRc($"{_folder}/job.json");
         StartService();
         WaitFor(() => _rcLines.Contains(@"result: {""ID"":12,""Result"":[{""Caption"":""Microsoft Windows Server 2019 Standard""}]}"), "the result");
         Assert.Equal(1, Authentications);
