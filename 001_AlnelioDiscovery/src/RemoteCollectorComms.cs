@@ -237,7 +237,7 @@ namespace Alnelio.Discovery
         private void Disconnect(object sender, CloseEventArgs e)
         {
             WriteEvent(EventLogEntryType.Information, "Disconnected {0} {1} {2}", e.Code, e.Reason, e.WasClean);
-            if (!_cancelTokenSource.IsCancellationRequested)
+            if (!_cancelTokenSource.IsCancellationRequested && Interlocked.Read(ref _initWebSocketCount) == 0)
                 InitializeWebSocket();
         }
 
@@ -388,12 +388,12 @@ namespace Alnelio.Discovery
         {
             try
             {
-                if (Interlocked.Read(ref _counter) <= ConfigurationFactory.MaxThreads)
+                if (Interlocked.Read(ref _counter) < ConfigurationFactory.MaxThreads)
                     return true;
             }
             catch { }
 
-            UDPSocket.SendData("Cannot run Job {0} > {1}", Interlocked.Read(ref _counter), ConfigurationFactory.MaxThreads);
+            UDPSocket.SendData("Cannot run Job {0} >= {1}", Interlocked.Read(ref _counter), ConfigurationFactory.MaxThreads);
             return false;
         }
 
@@ -422,6 +422,7 @@ namespace Alnelio.Discovery
                                     UDPSocket.SendData("Job dequeued currently queued: {0} running: {1}", _jsonJobs.Count, Interlocked.Read(ref _counter));
                                     UDPSocket.SendData("Queueing job for execution - message id: {0}", Utility.MessageID(queuedJob));
                                     UDPSocket.SendData(Utility.SecureJson(queuedJob, true));
+                                    Interlocked.Increment(ref _counter);
                                     ThreadPool.QueueUserWorkItem(JobWork, queuedJob);
                                 }
                                 else
@@ -467,8 +468,6 @@ namespace Alnelio.Discovery
             string resultFile = null;
             try
             {
-                Interlocked.Increment(ref _counter);
-
                 resultFile = Run(json as string);
 
                 UDPSocket.SendData("Job completed - message id: {0}, result file: {1}", Utility.MessageID(json as string), resultFile);
@@ -480,7 +479,11 @@ namespace Alnelio.Discovery
                     // websocket here
                     _webSocket.SendAsync(new FileInfo(resultFile), (comleted) =>
                     {
-                        SafeFileDelete(resultFile);
+                        if (comleted)
+                            SafeFileDelete(resultFile);
+                        else
+                            lock (_queuedResendResultLock)
+                                _queuedResendResultsFiles.Enqueue(resultFile);
                     });
                     sent = true;
                 }          
@@ -532,7 +535,8 @@ namespace Alnelio.Discovery
                         {
                             var fileName = _queuedResendResultsFiles.Peek();
 
-                            _webSocket.Send(new FileInfo(fileName));
+                            if (File.Exists(fileName))
+                                _webSocket.Send(new FileInfo(fileName));
 
                             _queuedResendResultsFiles.Dequeue();
 

@@ -35,6 +35,7 @@ namespace Alnelio.Discovery
                         _socket.EndSend(ar);
                     }
                     catch { }
+                    _socket.Close();
                 }, null);
             }
             catch { }

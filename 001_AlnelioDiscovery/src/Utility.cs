@@ -182,7 +182,7 @@ namespace Alnelio.Discovery
                         first = true;
                     }
 
-                    output.Write("\"{0}\":", key);
+                    output.Write("{0}:", ser.Serialize(key));
                     SerializeObject(ser, output, dictionary[key]);
                 }
                 output.Write("}");

@@ -133,12 +133,12 @@ namespace Alnelio.Service
         private void AddConfigurationFileDetails()
         {
             LogMessage("Before AddConfigurationFileDetails");
-            string RC_ENDPOINT = Context.Parameters["RC_ENDPOINT"].Trim().TrimEnd('/', '\\');
+            string RC_ENDPOINT = (Context.Parameters["RC_ENDPOINT"] ?? "").Trim().TrimEnd('/', '\\');
             string RC_OTP = Context.Parameters["RC_CODE"];
             string RC_CODE = "";
             try
             {
-                RC_ENDPOINT = Context.Parameters["RC_ENDPOINT"].Trim().TrimEnd('/', '\\');
+                RC_ENDPOINT = (Context.Parameters["RC_ENDPOINT"] ?? "").Trim().TrimEnd('/', '\\');
                 RC_OTP = Context.Parameters["RC_CODE"];
                 // The registry fallback is used only when both install parameters are blank, as on
                 // a re-run with no arguments. The values it loads then go through the same
@@ -414,7 +414,7 @@ namespace Alnelio.Service
 
                 sb.AppendLine();
 
-                LogMessage(sb.ToString());
+                LogMessage("{0}", sb.ToString());
             }
             catch { }
         }

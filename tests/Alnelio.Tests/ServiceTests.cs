@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -72,9 +73,10 @@ public class ServiceTests : IDisposable
 
     int ServicePid => int.Parse(File.ReadAllText(Path.Combine(_folder, "Alnelio.Service.lock")));
 
-    void StartService()
+    void StartService(string settings = "")
     {
         File.WriteAllText(_config, File.ReadAllText(_config)
+            .Replace("</appSettings>", settings + "</appSettings>")
             .Replace(@"key=""RcWsAddress"" value=""""", $@"key=""RcWsAddress"" value=""wss://localhost:{_port}/wsn""")
             .Replace(@"key=""RcCode"" value=""""", @"key=""RcCode"" value=""ACC123"""));
         var start = new ProcessStartInfo("mono-service", $"-l:{_folder}/Alnelio.Service.lock -d:{_folder} {_folder}/Alnelio.Service.exe") { UseShellExecute = false };
@@ -119,13 +121,36 @@ public class ServiceTests : IDisposable
         Assert.Equal(File.ReadAllBytes(Path.Combine(_folder, "backup", "Alnelio.Discovery.dll")), File.ReadAllBytes(module));
     }
 
+    [Fact]
+    public void JobsBeyondMaxThreadsWaitForARunningOne()
+    {
+        var datagrams = new ConcurrentQueue<string>();
+        using (var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+        {
+            new Thread(() =>
+            {
+                var from = new IPEndPoint(IPAddress.Any, 0);
+                try { while (true) datagrams.Enqueue(Encoding.ASCII.GetString(udp.Receive(ref from))); } catch { }
+            }).Start();
+            StartRc($"{_folder}/job.json {_folder}/job.json");
+            StartService($@"<add key=""MaxThreads"" value=""1"" /><add key=""DebugUdpPort"" value=""{((IPEndPoint)udp.Client.LocalEndPoint).Port}"" />");
+            WaitFor(() => _rcLines.Count(line => line.StartsWith("result: ")) == 2, "both results");
+            Assert.Contains(datagrams, datagram => datagram.StartsWith("Cannot run Job 1 >= 1"));
+            Assert.DoesNotContain(datagrams, datagram => datagram.Contains("s3cret"));
+        }
+    }
+
+    /// <summary>Runs the installer with the RC's endpoint and this one-time code, or with no parameters when null.</summary>
     string Install(string oneTimeCode)
     {
-        var install = Process.Start(new ProcessStartInfo("mono", $"{Build("stubs/InstallUtil")}/InstallUtil.exe /RC_ENDPOINT=localhost:{_port} /RC_CODE={oneTimeCode} {_folder}/Alnelio.Service.exe")
+        var parameters = oneTimeCode == null ? "" : $"/RC_ENDPOINT=localhost:{_port} /RC_CODE={oneTimeCode} ";
+        var start = new ProcessStartInfo("mono", $"{Build("stubs/InstallUtil")}/InstallUtil.exe {parameters}{_folder}/Alnelio.Service.exe")
         {
             UseShellExecute = false,
             RedirectStandardOutput = true,
-        });
+        };
+        start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(_folder, "registry");
+        var install = Process.Start(start);
         var output = install.StandardOutput.ReadToEnd();
         install.WaitForExit();
         return output;
@@ -135,14 +160,20 @@ public class ServiceTests : IDisposable
     public void InstallPairsWithTheRcByOneTimeCodeAndWritesTheConfig()
     {
         StartRc("");
-        var config = File.ReadAllText(_config);
+        Directory.CreateDirectory(Path.Combine(_folder, "registry", "LocalMachine", "software", "alnelio"));
+        var blank = File.ReadAllText(_config);
         Assert.Contains("RC OTP Invalid", Install("WRONG"));
-        Assert.Equal(config, File.ReadAllText(_config));
+        Assert.Equal(blank, File.ReadAllText(_config));
 
         Install("OTP1");
-        config = File.ReadAllText(_config);
+        var config = File.ReadAllText(_config);
         Assert.Contains($@"key=""RcWsAddress"" value=""wss://localhost:{_port}/wsn""", config);
         Assert.Contains(@"key=""RcCode"" value=""ACC123""", config);
+
+        // A re-run with no parameters takes the endpoint and access code that the first one saved in the registry.
+        File.WriteAllText(_config, blank);
+        Install(null);
+        Assert.Equal(config, File.ReadAllText(_config));
     }
 
     public void Dispose()

@@ -12,6 +12,7 @@ public class UtilityTests
         var obj = new Dictionary<string, object>
         {
             { "ID", 7 },
+            { @"SOFTWARE\Microsoft\""IE""", 1 },
             { "Result", new List<object> { new Dictionary<string, object> { { "Name", "a\"b" }, { "Size", 1.5 }, { "Tags", new[] { "x", "y" } }, { "None", null } } } },
         };
         var file = Utility.Serialize(obj, true);
