@@ -28,7 +28,7 @@ public class ServiceTests : IDisposable
     {
         Directory.CreateDirectory(Path.Combine(_folder, "tmp"));
         Directory.CreateDirectory(Path.Combine(_folder, "eventlog"));
-        foreach (var file in Directory.GetFiles(Build("002_AlnelioService")))
+        foreach (var file in Directory.GetFiles(Build("Alnelio.Service")))
             File.Copy(file, Path.Combine(_folder, Path.GetFileName(file)));
         _config = Path.Combine(_folder, "Alnelio.Service.exe.config");
         File.WriteAllText(Path.Combine(_folder, "job.json"), QueryJob);
