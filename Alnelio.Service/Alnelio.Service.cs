@@ -403,10 +403,10 @@ namespace Alnelio.Service
                 int tabDepth = 2;
                 while (excp != null)
                 {
-                    string ex = string.Empty.PadLeft(tabDepth, '\t');
+                    string tabs = string.Empty.PadLeft(tabDepth, '\t');
 
-                    sb.AppendFormat("{0}Exception: {1}\r\n", ex, excp.Message);
-                    sb.AppendFormat("{0}Stack Trace: {1}\r\n", ex, excp.StackTrace.Replace("\r\n", string.Format("\r\n{0}", ex)));
+                    sb.AppendFormat("{0}Exception: {1}\r\n", tabs, excp.Message);
+                    sb.AppendFormat("{0}Stack Trace: {1}\r\n", tabs, excp.StackTrace.Replace("\r\n", string.Format("\r\n{0}", tabs)));
 
                     excp = excp.InnerException;
                     tabDepth++;
