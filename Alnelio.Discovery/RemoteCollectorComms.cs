@@ -333,7 +333,7 @@ namespace Alnelio.Discovery
             }
             finally
             {
-                Utility.SafeDispose(discoveryRunner as IDisposable);
+                Utility.SafeDispose(discoveryRunner);
             }
         }
 

@@ -175,8 +175,6 @@ namespace Alnelio.Service
             // contacted.
             if (!string.IsNullOrWhiteSpace(RC_OTP) || string.IsNullOrWhiteSpace(RC_CODE))
             {
-                CancellationTokenSource source = new CancellationTokenSource();
-
                 using (var webSocket = new WebSocketSharp.WebSocket(RC_ENDPOINT))
                 {
                     webSocket.SslConfiguration.ServerCertificateValidationCallback = RemoteCertificateValidationCallback;
