@@ -11,17 +11,17 @@ namespace Alnelio.Discovery
     internal static class ConfigurationFactory
     {
         private const string _appSettingsSectionName = "appSettings";
-        private const string _rcWsAddress = "RcWsAddress";
+        private const string _rcWsAddressKey = "RcWsAddress";
         private const string _ignoreSslErrorsKey = "IgnoreSSLErrors";
 
         private const string _rcPingTimeKey = "RcPingTime";
-        private const string _rcCode = "RcCode";
+        private const string _rcCodeKey = "RcCode";
 
         private const string _wmiConnectionTimeoutKey = "WmiConnectionTimeout";
         private const string _wmiCommandTimeoutKey = "WmiCommandTimeout";
         private const string _pingTimeoutKey = "PingTimeout";
 
-        private const string _webSocketWait = "WebSocketWait";
+        private const string _webSocketWaitKey = "WebSocketWait";
         private const string _maxThreadsKey = "MaxThreads";
         
         private const string _debugUdpPortKey = "DebugUdpPort";
@@ -115,12 +115,12 @@ namespace Alnelio.Discovery
             catch { }
         }
 
-        public static string RcWsAddress { get { return StringConfigKey(_rcWsAddress, null, ""); } }
+        public static string RcWsAddress { get { return StringConfigKey(_rcWsAddressKey, null, ""); } }
 
-        public static string RcCode { get { return StringConfigKey(_rcCode, null, ""); } }
+        public static string RcCode { get { return StringConfigKey(_rcCodeKey, null, ""); } }
         public static int RcPingTime { get { return IntConfigKey(_rcPingTimeKey, null, 60); } }
 
-        public static int WebSocketWait { get { return IntConfigKey(_webSocketWait, null, 30); } } // seconds
+        public static int WebSocketWait { get { return IntConfigKey(_webSocketWaitKey, null, 30); } } // seconds
 
         public static int WmiConnectionTimeout { get { return IntConfigKey(_wmiConnectionTimeoutKey, null, 30); } } // seconds
         public static int WmiCommandTimeout { get { return IntConfigKey(_wmiCommandTimeoutKey, null, 10); } } // seconds
