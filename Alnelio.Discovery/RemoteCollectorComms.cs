@@ -225,7 +225,7 @@ namespace Alnelio.Discovery
             dictionary.Add("code", ConfigurationFactory.RcCode);
 
             if (sender is WebSocket)
-                (sender as WebSocket).SendAsync(new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(dictionary), (comleted) => { });
+                (sender as WebSocket).SendAsync(new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(dictionary), (completed) => { });
 
         }
 
@@ -300,7 +300,7 @@ namespace Alnelio.Discovery
 
                         try
                         {
-                            CleanupTemprorayFiles();
+                            CleanupTemporaryFiles();
                         }
                         catch { }
 
@@ -477,9 +477,9 @@ namespace Alnelio.Discovery
                 if (_webSocket != null)
                 {
                     // websocket here
-                    _webSocket.SendAsync(new FileInfo(resultFile), (comleted) =>
+                    _webSocket.SendAsync(new FileInfo(resultFile), (completed) =>
                     {
-                        if (comleted)
+                        if (completed)
                             SafeFileDelete(resultFile);
                         else
                             lock (_queuedResendResultLock)
@@ -574,7 +574,7 @@ namespace Alnelio.Discovery
             }
         }
 
-        private void CleanupTemprorayFiles()
+        private void CleanupTemporaryFiles()
         {
             try
             {
